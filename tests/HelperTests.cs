@@ -50,8 +50,8 @@ public class HelperTests
             Assert.Equal("READY", helper.Next());
             helper.Send("SET 1 0 50 5 31 5");
             Assert.Equal("ACK 1", helper.Next());
-            // Ctrl+Shift+M held so that it repeats, M again with Alt too, then Ctrl+Shift+S.
-            helper.Press("down 1d", "down 2a", "down 32", "down 32");
+            // Right Ctrl+Shift+M held so that it repeats, M again with Alt too, then Ctrl+Shift+S.
+            helper.Press("down e01d", "down 2a", "down 32", "down 32");
             Assert.Equal("ACTION 1 mute", helper.Next());
             helper.Press("up 32", "down 38", "down 32", "up 32", "up 38", "down 1f", "up 1f");
             Assert.Equal("ACTION 1 screenShare", helper.Next());
@@ -75,9 +75,11 @@ public class HelperTests
             Assert.Equal("READY", helper.Next());
             helper.Send("SET 1 0 50 5 31 4");
             Assert.Equal("ACK 1", helper.Next());
-            // Ctrl is held through a keyboard change and the lock. Shift+S pressed while locked
-            // fires nothing, but Shift counts with Ctrl after unlock.
-            helper.Press("down 1d", "device", "lock", "down 2a", "down 1f", "up 1f", "unlock", "down 32");
+            // Ctrl is held through the lock. Shift+S pressed while locked fires nothing, but Shift
+            // counts with Ctrl after unlock, and after a keyboard change.
+            helper.Press("down 1d", "lock", "down 2a", "down 1f", "up 1f", "unlock", "down 32");
+            Assert.Equal("ACTION 1 mute", helper.Next());
+            helper.Press("up 32", "device", "down 32");
             Assert.Equal("ACTION 1 mute", helper.Next());
         }
     }
