@@ -9,6 +9,16 @@ public class HelperTests
     // Under Mono every end of the helper exits with 2 (see the README), so a clean end is judged
     // by what it printed and that it ended.
 
+    /// <summary>A started helper that has acknowledged its first SET, of revision 1.</summary>
+    static Helper Configured(string line)
+    {
+        Helper helper = new Helper();
+        Assert.Equal("READY", helper.Next());
+        helper.Send(line);
+        Assert.Equal("ACK 1", helper.Next());
+        return helper;
+    }
+
     [Fact]
     public void StartsWithReadyAndRefusesBadArguments()
     {
@@ -31,11 +41,8 @@ public class HelperTests
     [Fact]
     public void AcknowledgesEachSet()
     {
-        using (Helper helper = new Helper())
+        using (Helper helper = Configured("SET 1 0 50 5 31 5"))
         {
-            Assert.Equal("READY", helper.Next());
-            helper.Send("SET 1 0 50 5 31 5");
-            Assert.Equal("ACK 1", helper.Next());
             // Paused, with the largest scan code and mask.
             helper.Send("SET 7 1 0 0 57727 15");
             Assert.Equal("ACK 7", helper.Next());
@@ -45,11 +52,8 @@ public class HelperTests
     [Fact]
     public void ReportsExactShortcutsOnceAndNothingWhilePaused()
     {
-        using (Helper helper = new Helper())
+        using (Helper helper = Configured("SET 1 0 50 5 31 5"))
         {
-            Assert.Equal("READY", helper.Next());
-            helper.Send("SET 1 0 50 5 31 5");
-            Assert.Equal("ACK 1", helper.Next());
             // Right Ctrl+Shift+M held so that it repeats, M again with Alt too, then Ctrl+Shift+S.
             helper.Press("down e01d", "down 2a", "down 32", "down 32");
             Assert.Equal("ACTION 1 mute", helper.Next());
@@ -70,11 +74,8 @@ public class HelperTests
     [Fact]
     public void CountsKeysHeldAcrossKeyboardChangeAndLock()
     {
-        using (Helper helper = new Helper())
+        using (Helper helper = Configured("SET 1 0 50 5 31 4"))
         {
-            Assert.Equal("READY", helper.Next());
-            helper.Send("SET 1 0 50 5 31 4");
-            Assert.Equal("ACK 1", helper.Next());
             // Ctrl is held through the lock. Shift+S pressed while locked fires nothing, but Shift
             // counts with Ctrl after unlock, and after a keyboard change.
             helper.Press("down 1d", "lock", "down 2a", "down 1f", "up 1f", "unlock", "down 32");
@@ -124,14 +125,11 @@ public class HelperTests
             "SET 2 0 50 5 31 5\t",
             "SET 2 0 50 5 31 " + new string('0', 112) + "5"
         };
-        Helper[] helpers = lines.Select(line => new Helper()).ToArray();
+        Helper[] helpers = lines.Select(line => Configured("SET 1 0 50 5 31 5")).ToArray();
         try
         {
             for (int index = 0; index < lines.Length; index++)
             {
-                Assert.Equal("READY", helpers[index].Next());
-                helpers[index].Send("SET 1 0 50 5 31 5");
-                Assert.Equal("ACK 1", helpers[index].Next());
                 helpers[index].Send(lines[index]);
                 Assert.Empty(helpers[index].Ended());
             }
