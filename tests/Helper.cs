@@ -69,7 +69,7 @@ sealed class Helper : IDisposable
     }
 
     /// <summary>Feeds lines to the keyboard stand-in: "down 1d", "up e01d", "lock", "unlock", "device".</summary>
-    /// <remarks>At most eight at once: Mono's queue reorders messages when ten wait.</remarks>
+    /// <remarks>At most eight at once: Mono's queue reorders messages when more than ten wait.</remarks>
     public void Press(params string[] keys)
     {
         File.AppendAllText(keyboard, string.Join("\n", keys) + "\n");
