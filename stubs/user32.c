@@ -55,32 +55,30 @@ static uintptr_t sessionWindow;
 static Keyboard inputs[RING];
 static uintptr_t posted;
 // Keys held now, by prefix (none, E0, E1) and make code.
-static const uint32_t prefixes[3] = { 0, 0xe000, 0xe100 };
 static unsigned char held[3][256];
+// MapVirtualKeyEx type 3: the left and right virtual keys of the modifiers, by scan code.
+static const uint32_t modifiers[8][2] =
+{
+    { 0x1d, 0xa2 }, { 0xe01d, 0xa3 }, { 0x38, 0xa4 }, { 0xe038, 0xa5 },
+    { 0x2a, 0xa0 }, { 0x36, 0xa1 }, { 0xe05b, 0x5b }, { 0xe05c, 0x5c }
+};
 
-// MapVirtualKeyEx type 3: the left and right virtual keys of the modifiers.
 static uint32_t VirtualKey(uint32_t scan)
 {
-    switch (scan)
+    int index;
+    for (index = 0; index < 8; index++)
     {
-    case 0x1d:
-        return 0xa2;
-    case 0xe01d:
-        return 0xa3;
-    case 0x38:
-        return 0xa4;
-    case 0xe038:
-        return 0xa5;
-    case 0x2a:
-        return 0xa0;
-    case 0x36:
-        return 0xa1;
-    case 0xe05b:
-        return 0x5b;
-    case 0xe05c:
-        return 0x5c;
+        if (modifiers[index][0] == scan)
+        {
+            return modifiers[index][1];
+        }
     }
     return 0;
+}
+
+static int Prefix(uint32_t scan)
+{
+    return (scan >> 8) == 0xe0 ? 1 : (scan >> 8) == 0xe1 ? 2 : 0;
 }
 
 int PostMessage(uintptr_t window, uint32_t message, uintptr_t wparam, uintptr_t lparam)
@@ -116,7 +114,7 @@ int PostMessage(uintptr_t window, uint32_t message, uintptr_t wparam, uintptr_t 
 
 static void Press(uint32_t scan, int released)
 {
-    int prefix = (scan >> 8) == 0xe0 ? 1 : (scan >> 8) == 0xe1 ? 2 : 0;
+    int prefix = Prefix(scan);
     Keyboard key;
     uintptr_t window;
     uintptr_t handle;
@@ -139,7 +137,8 @@ static void *Feed(void *unused)
     char line[64];
     char word[16];
     unsigned int scan;
-    uintptr_t window;
+    uintptr_t session;
+    uintptr_t device;
     // Opened for reading and writing, so that the FIFO doesn't end when a writer closes it.
     FILE *file = fopen(getenv("STUB_KEYBOARD"), "r+");
     while (file != NULL && fgets(line, sizeof(line), file) != NULL)
@@ -150,7 +149,8 @@ static void *Feed(void *unused)
             continue;
         }
         pthread_mutex_lock(&mutex);
-        window = strcmp(word, "device") == 0 ? (notify ? target : 0) : sessionWindow;
+        session = sessionWindow;
+        device = notify ? target : 0;
         pthread_mutex_unlock(&mutex);
         if (strcmp(word, "down") == 0 || strcmp(word, "up") == 0)
         {
@@ -158,11 +158,11 @@ static void *Feed(void *unused)
         }
         else if (strcmp(word, "lock") == 0 || strcmp(word, "unlock") == 0)
         {
-            PostMessage(window, 0x02b1, word[0] == 'l' ? 7 : 8, 1);
+            PostMessage(session, 0x02b1, word[0] == 'l' ? 7 : 8, 1);
         }
         else if (strcmp(word, "device") == 0)
         {
-            PostMessage(window, 0x00fe, 1, 1);
+            PostMessage(device, 0x00fe, 1, 1);
         }
     }
     return NULL;
@@ -221,17 +221,15 @@ uint32_t GetRawInputData(uintptr_t input, uint32_t command, void *data, uint32_t
 short GetAsyncKeyState(int key)
 {
     short state = 0;
-    uint32_t prefix;
-    uint32_t make;
+    uint32_t scan;
+    int index;
     pthread_mutex_lock(&mutex);
-    for (prefix = 0; prefix < 3; prefix++)
+    for (index = 0; index < 8; index++)
     {
-        for (make = 0; make < 256; make++)
+        scan = modifiers[index][0];
+        if ((int)modifiers[index][1] == key && held[Prefix(scan)][scan & 0xff])
         {
-            if (held[prefix][make] && (int)VirtualKey(prefixes[prefix] | make) == key)
-            {
-                state = (short)0x8000;
-            }
+            state = (short)0x8000;
         }
     }
     pthread_mutex_unlock(&mutex);

@@ -82,6 +82,7 @@ sealed class Helper : IDisposable
         {
             return null;
         }
+        // Without a limit, WaitForExit also waits until the last output line has been read.
         process.WaitForExit();
         return lines.ToArray();
     }
