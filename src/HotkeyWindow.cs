@@ -75,6 +75,7 @@ sealed class HotkeyWindow : NativeWindow, IDisposable
     readonly BlockingCollection<string> output = new BlockingCollection<string>(32);
     readonly System.Windows.Forms.Timer timer;
     readonly IntPtr buffer = Marshal.AllocHGlobal(4096);
+    readonly Thread writer;
     bool closed;
     bool locked;
 
@@ -99,7 +100,7 @@ sealed class HotkeyWindow : NativeWindow, IDisposable
             throw new InvalidOperationException("raw-input-registration");
         }
         WTSRegisterSessionNotification(Handle, 0);
-        Thread writer = new Thread(WriteOutput);
+        writer = new Thread(WriteOutput);
         writer.IsBackground = true;
         writer.Start();
         Thread reader = new Thread(ReadCommands);
@@ -359,6 +360,9 @@ sealed class HotkeyWindow : NativeWindow, IDisposable
         DestroyHandle();
         Marshal.FreeHGlobal(buffer);
         output.CompleteAdding();
+        // The writer is a background thread, so it is waited for: lines still queued, such as
+        // an ACK just before STOP, reach stdout before the process exits.
+        writer.Join();
         parent.Dispose();
     }
 
