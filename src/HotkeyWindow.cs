@@ -256,7 +256,7 @@ sealed class HotkeyWindow : NativeWindow, IDisposable
     {
         try
         {
-            if (message.Msg == 0x00008001)
+            if (message.Msg == CommandMessage)
             {
                 if (message.WParam != IntPtr.Zero)
                 {
