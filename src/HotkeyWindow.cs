@@ -272,10 +272,9 @@ sealed class HotkeyWindow : NativeWindow, IDisposable
             }
             else if (message.Msg == 0x02b1)
             {
-                IntPtr reason = message.WParam;
                 // Session lock (7) drops held keys. Unlock (8) reseeds, because releases during
                 // the lock were never seen.
-                if (reason.ToInt32() == 7)
+                if (message.WParam.ToInt32() == 7)
                 {
                     locked = true;
                     state.ResetPressed();
