@@ -19,14 +19,15 @@ sealed class HotkeyState
 
     /// <summary>Apply one complete desired snapshot.</summary>
     /// <remarks>The caller owns monotonic revision and range validation.</remarks>
-    public void Configure(int revision, bool pause, int ms, int mm, int ss, int sm)
+    public void Configure(int revision, bool pause, int muteScan, int muteModifiers, int screenScan,
+        int screenModifiers)
     {
         Revision = revision;
         paused = pause;
-        muteScan = ms;
-        muteModifiers = mm;
-        screenScan = ss;
-        screenModifiers = sm;
+        this.muteScan = muteScan;
+        this.muteModifiers = muteModifiers;
+        this.screenScan = screenScan;
+        this.screenModifiers = screenModifiers;
     }
 
     /// <summary>Clear transient key state without changing configuration.</summary>

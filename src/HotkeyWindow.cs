@@ -206,8 +206,8 @@ sealed class HotkeyWindow : NativeWindow, IDisposable
             }
             // Type 3 maps a scan code to a left/right-specific virtual key using the foreground
             // window's layout. A negative GetAsyncKeyState means the key is down now.
-            int virt = (int)MapVirtualKeyEx((uint)scan, 3, layout);
-            if (virt != 0 && GetAsyncKeyState(virt) < 0)
+            int virtualKey = (int)MapVirtualKeyEx((uint)scan, 3, layout);
+            if (virtualKey != 0 && GetAsyncKeyState(virtualKey) < 0)
             {
                 state.SeedPressed(scan);
             }
