@@ -197,7 +197,7 @@ sealed class HotkeyWindow : NativeWindow, IDisposable
         IntPtr window = GetForegroundWindow();
         uint unused;
         IntPtr layout = GetKeyboardLayout(GetWindowThreadProcessId(window, out unused));
-        int[] keys = new int[] { 29, 0xe01d, 56, 0xe038, 42, 54, 0xe05b, 0xe05c };
+        int[] keys = new int[] { 0x1d, 0xe01d, 0x38, 0xe038, 0x2a, 0x36, 0xe05b, 0xe05c };
         foreach (int scan in keys)
         {
             if (scan == 0)
