@@ -200,10 +200,6 @@ sealed class HotkeyWindow : NativeWindow, IDisposable
         int[] keys = new int[] { 0x1d, 0xe01d, 0x38, 0xe038, 0x2a, 0x36, 0xe05b, 0xe05c };
         foreach (int scan in keys)
         {
-            if (scan == 0)
-            {
-                continue;
-            }
             // Type 3 maps a scan code to a left/right-specific virtual key using the foreground
             // window's layout. A negative GetAsyncKeyState means the key is down now.
             int virtualKey = (int)MapVirtualKeyEx((uint)scan, 3, layout);
